@@ -614,9 +614,9 @@ namespace WindowsSearch
             // date ranges
             if (DateFrom != DateTime.MinValue)
             {
-                // This is a strict comparison against midnight of DateFrom. An item stamped
-                // exactly at that midnight is not matched.
-                condition = appendCondition(condition, "System.DateModified > '" + parseTime(DateFrom, DateTime.Now.Year, 1, 1) + "'");
+                // Compared from midnight of DateFrom inclusive, so an item stamped exactly at that
+                // midnight is matched.
+                condition = appendCondition(condition, "System.DateModified >= '" + parseTime(DateFrom, DateTime.Now.Year, 1, 1) + "'");
             }
 
             if (DateTo != DateTime.MinValue)
@@ -740,8 +740,8 @@ namespace WindowsSearch
         {
             string time = "";
 
-            // Dates after tomorrow plus one hour take the else branch. There the year and day come
-            // from the defaults and only the month is kept from the date.
+            // Dates after tomorrow plus one hour take the else branch, which uses the default date
+            // whole, so a DateTo in the future reaches tomorrow.
             if ((date > DateTime.MinValue) && (date <= DateTime.Now.AddDays(1).AddHours(1)))
             {
                 // A DateTime's year, month and day are always at least 1, so the default branches
@@ -776,7 +776,7 @@ namespace WindowsSearch
             else
             {
                 time += defaultYear.ToString() + "-";
-                time += date.Month.ToString() + "-";
+                time += defaultMonth.ToString() + "-";
                 time += defaultDay;
             }
 
