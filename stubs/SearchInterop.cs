@@ -16,7 +16,7 @@ namespace Microsoft.Search.Interop
     {
         public ISearchCatalogManager GetCatalog(string pszCatalog)
         {
-            if (pszCatalog != SearchCatalog.SystemIndex.Name)
+            if (pszCatalog != SearchCatalog.Name)
             {
                 throw new COMException("There is no catalog named " + pszCatalog);
             }
@@ -34,7 +34,7 @@ namespace Microsoft.Search.Interop
     {
         internal static readonly SearchCatalog SystemIndex = new SearchCatalog();
 
-        internal readonly string Name = "SystemIndex";
+        internal const string Name = "SystemIndex";
 
         /// <summary>
         /// Folders (paths or file: URLs) whose files are indexed. Windows indexes the users' folders by default.

@@ -54,7 +54,7 @@ namespace System.Data.OleDb
 
             Expect("System.ItemURL");
             Expect("FROM");
-            if (!Accept("SystemIndex"))
+            if (!Accept(SearchCatalog.Name))
             {
                 throw Refuse("there is no catalog named " + Peek());
             }
