@@ -352,7 +352,7 @@ namespace WindowsSearch
                                     foreach (object o in list)
                                     {
                                         sResult = o.ToString();
-                                        if (string.IsNullOrEmpty(sResult))
+                                        if (!string.IsNullOrEmpty(sResult))
                                         {
                                             results.Add(sResult);
                                         }
@@ -667,8 +667,8 @@ namespace WindowsSearch
                 }
             }
 
-            WHERE += condition;
-            return WHERE;
+            // With no condition there is no WHERE clause, so getQuery leaves it out.
+            return condition.Length > 0 ? WHERE + condition : "";
         }      
 
         private static string escapeLiteral(string value)
