@@ -280,11 +280,9 @@ namespace WindowsSearch
         /// <returns>An array of path to files containing the search string</returns>
         public string[] Search()
         {
-            List<string> ringList = new List<string>();
             // The query is built once per Search call, from the options as they stand at that
             // moment.
-            ringList.AddRange(ExecuteQuery(Query));
-            return ringList.ToArray(); ;
+            return ExecuteQuery(Query).ToArray();
         }
 
         public bool AddSearchCondition(string searchString, SearchCondition.ConditionPredicates searchPredicate)
