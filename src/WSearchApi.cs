@@ -133,12 +133,12 @@ namespace WindowsSearch
                                 // Get a crawl scope manager, we use this to add an inclusion rule;
                                 ISearchCatalogManager oCatalogManager = oSearchManager.GetCatalog("SystemIndex");
 
-                                CSearchCrawlScopeManager oScopeManager = (CSearchCrawlScopeManager)oCatalogManager.GetCrawlScopeManager();
+                                CSearchCrawlScopeManager oScopeManager = oCatalogManager.GetCrawlScopeManager();
 
                                 // Adds an inclusion rule (fInclude=1) that overrides rules on
                                 // child URLs (fOverrideChildren=1), with no follow flags. SaveAll
                                 // is required for the rule to persist.
-                                oScopeManager.AddUserScopeRule(uriItemPath, 1, 1, 0); ;
+                                oScopeManager.AddUserScopeRule(uriItemPath, 1, 1, 0);
                                 oScopeManager.SaveAll();
 
                                 bRetVal = true;
